@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace Calroria.Ctc.Desktop;
+
+public partial class HubMonitorView : UserControl { public HubMonitorView() => InitializeComponent(); }
