@@ -79,7 +79,7 @@ public sealed class PmicControls(II2cController controller)
 /// <param name="MillivoltsPerStep">Voltage scale per raw step.</param>
 /// <param name="CurrentRaw">Current register byte: FF saturated. Null means unavailable.</param>
 /// <param name="OutputsEnabled">Register 0x32 bit 7, or null when it could not be read.</param>
-public record PmicMeasurement(string Rail,byte Selection,byte? VoltageRaw,int MillivoltsPerStep,byte? CurrentRaw,bool? OutputsEnabled=null)
+public record PmicMeasurement(string Rail,byte Selection,byte? VoltageRaw,int MillivoltsPerStep,byte? CurrentRaw=null,bool? OutputsEnabled=null)
 {
  /// <summary>Requested register-31 sample: scaled value, saturation, no valid sample, or not sampled.</summary>
  public string Voltage=>VoltageRaw is {} raw?raw==0?Selection<4&&OutputsEnabled==false?"Outputs disabled":"No valid sample (00)":(raw==0xFF?"≥ ":"")+(raw*MillivoltsPerStep).ToString("N0")+" mV":"Not sampled";

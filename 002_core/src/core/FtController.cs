@@ -1,6 +1,6 @@
 namespace Calroria.Ctc.Core;
 
-public sealed class ControllerException(int code, string operation) : Exception($"{operation}: {Describe(code)}")
+public sealed class ControllerException(string operation, int code) : Exception($"{operation}: {Describe(code)}")
 {
     public int Code { get; } = code;
 

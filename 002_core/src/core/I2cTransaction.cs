@@ -8,7 +8,7 @@ public sealed class I2cTransaction
     public int ReadCount { get; }
     public bool RepeatedStart { get; }
 
-    public I2cTransaction(byte address, ReadOnlySpan<byte> write, int readCount, bool repeatedStart = false)
+    public I2cTransaction(byte address, ReadOnlySpan<byte> write, int readCount = 0, bool repeatedStart = false)
     {
         if (address is < 0x08 or > 0x77) throw new ArgumentOutOfRangeException(nameof(address), "Use a non-reserved 7-bit address from 0x08 to 0x77.");
         if (readCount is < 0 or > 4096 || write.Length > 4096) throw new ArgumentOutOfRangeException(nameof(readCount), "Transfer limit is 4,096 bytes per phase.");

@@ -130,7 +130,7 @@ public sealed class MainViewModel : ObservableModel
         }), () => CanUseHardware);
         AdcCommand = new AsyncUiCommand(() => RunAsync("Read VIN_BULK", async token =>
         {
-            var volts = await controller.ReadBulkVoltageAsync(BoardProfile.CTC3, token);
+            var volts = await controller.ReadBulkVoltageAsync(BoardProfile.Ctc3, token);
             Voltage = $"{volts:F2} V";
             Log("OK", "VIN_BULK", $"{Voltage} · CTC3 reference conversion");
         }), () => CanUseHardware && Board == "CTC3");
@@ -635,7 +635,7 @@ public sealed class MainViewModel : ObservableModel
         }
         if (Board == "CTC3")
         {
-            try { token.ThrowIfCancellationRequested(); Voltage = $"{await controller.ReadBulkVoltageAsync(BoardProfile.CTC3, token):F2} V"; }
+            try { token.ThrowIfCancellationRequested(); Voltage = $"{await controller.ReadBulkVoltageAsync(BoardProfile.Ctc3, token):F2} V"; }
             catch (OperationCanceledException) { throw; }
             catch (Exception e) { failed++; Voltage = $"Read failed: {e.Message}"; Log("ERROR", "Scan/read board ADC", e.Message); }
         }
