@@ -4,7 +4,7 @@ using Calroria.Ctc.Core;
 
 namespace Calroria.Ctc.Desktop;
 
-public sealed record ScriptPage(string Name,string Text,string WorkingFolder,string HelperFolder,string Output,string Status,string Input,ScriptEntry Current,int CodePage,bool Dirty,QueuePage[] Queue,ScriptEntry[] Library);
+public sealed record ScriptPage(string Name,string Text,string WorkingFolder,string HelperFolder,string Output,string Status,string Input,ScriptEntry? Current,int CodePage,bool Dirty,QueuePage[] Queue,ScriptEntry[] Library);
 public sealed record WorkspaceSnapshot(int Version,DateTimeOffset At,Dictionary<string,string> Main,SnapshotPage[] Devices,RcdPage Rcd,MonitorPage Monitor,ScriptPage Scripts,DiscoveredDevice[] Discovered,ActivityEntry[] Activity);
 public static class WorkspaceArchive {
  static readonly JsonSerializerOptions Options=new(){RespectNullableAnnotations=true,RespectRequiredConstructorParameters=true,MaxDepth=32};

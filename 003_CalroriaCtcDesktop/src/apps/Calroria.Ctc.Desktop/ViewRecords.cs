@@ -23,7 +23,7 @@ public sealed record MonitorPage(
     string Critical,
     int Interval,
     string Status,
-    HubTemperatureSample Sample,
+    HubTemperatureSample? Sample,
     bool WasMonitoring,
     TrendPage Trend);
 
@@ -36,7 +36,7 @@ public sealed record RcdPage(
     string Width,
     string Result,
     string Captured,
-    CaptureRecord Record);
+    CaptureRecord? Record);
 
 public sealed record QueuePage(
     ScriptEntry Script,
