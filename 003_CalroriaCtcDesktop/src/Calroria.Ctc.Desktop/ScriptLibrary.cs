@@ -16,7 +16,7 @@ public sealed class ScriptLibrary(string directory)
     {
         if (!Directory.Exists(DirectoryPath)) return [];
         return Directory.EnumerateFiles(DirectoryPath)
-            .Where(path => IsScript(path))
+            .Where(IsScript)
             .Order(StringComparer.OrdinalIgnoreCase)
             .Select(path =>
             {
