@@ -135,9 +135,9 @@ public sealed class CapturesViewModel : ObservableModel
     public void Load(CaptureDocument capture, string path)
     {
         document = capture; FileName = path; Selected = null;
-        section = "All"; search = ""; Changed(nameof(Section)); Changed(nameof(Search));
         Sections.Clear(); Sections.Add("All");
         foreach (var value in capture.Records.Select(r => r.Section).Distinct().Order()) Sections.Add(value);
+        section = "All"; search = ""; Changed(nameof(Section)); Changed(nameof(Search));
         Rows = CollectionViewSource.GetDefaultView(capture.Records.ToArray()); Rows.Filter = Matches;
         Changed(nameof(Summary)); Refresh();
     }
