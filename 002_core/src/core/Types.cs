@@ -13,7 +13,7 @@ public record DiscoveredDevice(byte Address, string Category)
     {
         >= 0x50 and <= 0x57 => "HUB / SPD",
         >= 0x58 and <= 0x5F => "RCD",
-        >= 0x40 and <= 0x67 => "PMIC",
+        >= 0x48 and <= 0x4F => "PMIC",
         0x22 or 0x23 => "GPIO",
         >= 0x10 and <= 0x17 or >= 0x30 and <= 0x37 => "Temperature sensor",
         _ => "Unclassified",

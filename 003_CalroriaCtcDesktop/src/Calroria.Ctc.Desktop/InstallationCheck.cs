@@ -33,7 +33,7 @@ public static class InstallationCheck
                 results[relative] = "present";
             }
             nint mcp = NativeLibrary.Load(Path.Combine(
-                baseDirectory, "mcp2221_dll_um_x64.dll"));
+                baseDirectory, "native", "mcp2221_dll_um_x64.dll"));
             libraries.Add(mcp);
             foreach (string export in new[]
             {

@@ -76,7 +76,7 @@ public sealed class SnapshotViewModel : ObservableModel
         Record("partial", "Raw partial ADC update", PartialRaw, update.CapturedAt, quality: "Partial update");
         if (!update.AdcEnabled)
         {
-            foreach (string key in captureRows.Keys.Where(k => k.EndsWith(".V") || k.EndsWith(".A")).ToArray())
+            foreach (string key in captureRows.Keys.Where(k => (k.EndsWith(".V") || k.EndsWith(".A")) && !captureRows[k].Quality.StartsWith("Held; ADC disabled; ")).ToArray())
             {
                 captureRows[key] = captureRows[key] with { Quality = "Held; ADC disabled; " + captureRows[key].Quality };
             }
@@ -185,6 +185,7 @@ public sealed class SnapshotViewModel : ObservableModel
         {
             byte target = HexInput.Address(Address);
             PmicState state = await controls.ReadStateAsync(target, token);
+            if (target != HexInput.Address(Address)) return;
             UpdateState(state);
             owner.Log("OK", "Read PMIC controls", $"0x{target:X2} · {ControlsStatus}");
         }), () => IsPmic && owner.CanUseHardware);
@@ -201,7 +202,7 @@ public sealed class SnapshotViewModel : ObservableModel
             byte target = HexInput.Address(Address);
             this.Invalidate();
             PmicState state = await controls.EnableOutputsAsync(target, token);
-            UpdateState(state);
+            if (target == HexInput.Address(Address)) UpdateState(state);
             owner.Log("OK", "PMIC ON", $"0x{target:X2} · {ControlsStatus}");
             DeviceReadout snapshot = await reader.ReadAsync("PMIC", target, token);
             ShowSnapshot(snapshot);

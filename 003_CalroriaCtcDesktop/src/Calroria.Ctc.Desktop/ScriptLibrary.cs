@@ -49,6 +49,7 @@ public sealed class ScriptLibrary(string directory)
         ValidateName(name);
         var entry = new ScriptEntry(name, Path.Combine(DirectoryPath, name), codePage, workingFolder, helperFolder);
         if (File.Exists(entry.FilePath)) throw new IOException($"Your library already holds a script named {name}.");
+        Directory.CreateDirectory(DirectoryPath);
         Save(entry, text);
         return entry;
     }

@@ -8,7 +8,7 @@ public sealed class TrendPlot : FrameworkElement {
  private TrendViewModel model; private Rect plot; private DateTimeOffset start,end; private double low,high; private HistoryPoint selected;
  private static readonly Brush Ink=Brush("#20394C"),Muted=Brush("#6D8192"),Teal=Brush("#087E8B"),Amber=Brush("#B87912"),Red=Brush("#BB4242"),Grid=Brush("#E4EBF0");
  private DrawingGroup drawing; private Size drawingSize;
- public TrendPlot(){Height=185;ClipToBounds=true;Focusable=true;DataContextChanged+=(_,_)=>BindModel();Loaded+=(_,_)=>BindModel();Unloaded+=(_,_)=>{if(model!=null)model.PropertyChanged-=OnChanged;model=null;};MouseLeave+=(_,_)=>{selected=null;if(model!=null)model.Hover="Hover over a point for its timestamp and value.";InvalidateVisual();};}
+ public TrendPlot(){Height=185;ClipToBounds=true;Focusable=true;IsKeyboardFocusedChanged+=(_,_)=>InvalidateVisual();DataContextChanged+=(_,_)=>BindModel();Loaded+=(_,_)=>BindModel();Unloaded+=(_,_)=>{if(model!=null)model.PropertyChanged-=OnChanged;model=null;};MouseLeave+=(_,_)=>{selected=null;if(model!=null)model.Hover="Hover over a point for its timestamp and value.";InvalidateVisual();};}
  private void BindModel(){if(model!=null)model.PropertyChanged-=OnChanged;model=DataContext as TrendViewModel;if(model!=null)model.PropertyChanged+=OnChanged;selected=null;drawing=null;InvalidateVisual();}
  private void OnChanged(object sender,System.ComponentModel.PropertyChangedEventArgs e){if(e.PropertyName!=nameof(TrendViewModel.Hover)){selected=null;drawing=null;InvalidateVisual();}}
  private static SolidColorBrush Brush(string value){var b=new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));b.Freeze();return b;}
