@@ -26,8 +26,8 @@ public sealed class HubTemperature(II2cController controller)
     {
         if ((Read(bus, address, 26, 1, token)[0] & 1) != 0) throw new InvalidOperationException("HUB temperature sensor is disabled; monitoring cannot report a fresh temperature.");
         var high = Read(bus, address, 28, 2, token); var critical = Read(bus, address, 32, 2, token); var current = Read(bus, address, 49, 3, token);
-        double high24 = DeviceDecoders.Temperature(high[0], high[1]), crit24 = DeviceDecoders.Temperature(critical[0], critical[1]); ValidateLimits(high24, crit24);
-        return new(DeviceDecoders.Temperature(current[0], current[1]), high24, crit24, current[2], DateTimeOffset.Now);
+        double highLimit = DeviceDecoders.Temperature(high[0], high[1]), criticalLimit = DeviceDecoders.Temperature(critical[0], critical[1]); ValidateLimits(highLimit, criticalLimit);
+        return new(DeviceDecoders.Temperature(current[0], current[1]), highLimit, criticalLimit, current[2], DateTimeOffset.Now);
     }
     public Task<HubTemperatureSample> ReadAsync(byte address, bool verifyIdentity, CancellationToken token) => controller.RunSequenceAsync((bus, ct) => { if (verifyIdentity) CheckIdentity(bus, address, ct); return Sample(bus, address, ct); }, token);
     public Task<HubTemperatureSample> SetLimitsAsync(byte address, double high, double critical, CancellationToken token)

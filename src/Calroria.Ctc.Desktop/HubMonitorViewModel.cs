@@ -23,8 +23,7 @@ public sealed class HubMonitorViewModel : ObservableModel
         reader = new HubTemperature(controller);
         ApplyIntervalCommand = new(() =>
         {
-            string value = IntervalInput;
-            if (!int.TryParse(value, NumberStyles.Integer,
+            if (!int.TryParse(IntervalInput, NumberStyles.Integer,
                     CultureInfo.CurrentCulture, out var seconds) ||
                 seconds is < 1 or > 3600)
             {
@@ -407,7 +406,7 @@ public sealed class HubMonitorViewModel : ObservableModel
         if (monitoring && loggedAlert != result.Alert)
         {
             owner.Log(result.Alert == TemperatureAlert.Normal ? "INFO" : "ALERT",
-                $"HUB temperature", $"0x{target:X2} · {result.Temperature:F2} °C · {result.Alert} · high {result.High:F2}, critical {result.Critical:F2} °C");
+                "HUB temperature", $"0x{target:X2} · {result.Temperature:F2} °C · {result.Alert} · high {result.High:F2}, critical {result.Critical:F2} °C");
             loggedAlert = result.Alert;
         }
         Notify();

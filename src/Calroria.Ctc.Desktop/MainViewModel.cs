@@ -193,7 +193,7 @@ public sealed class MainViewModel : ObservableModel
             Notice = "Settings could not be loaded. Using defaults; the original file was preserved.";
             NoticeIsError = true;
         }
-        Log("INFO", "Application", $"Engineering preview 0.6 · no hardware opened at startup.");
+        Log("INFO", "Application", "Engineering preview 0.6 · no hardware opened at startup.");
     }
 
     public int PageIndex { get => pageIndex; set { if (Set(ref pageIndex, value)) { Changed(nameof(PageTitle)); Changed(nameof(PageDescription)); } } }
@@ -461,8 +461,7 @@ public sealed class MainViewModel : ObservableModel
         HubMonitor.Stop("Application closing");
         shutdownCancellation.Cancel();
         operation?.Cancel();
-        var cancellation = pollCancellation;
-        cancellation?.Cancel();
+        pollCancellation?.Cancel();
         while (IsBusy) await Task.Delay(30);
         await workflowGate.WaitAsync();
         try { await controller.DisposeAsync(); }

@@ -51,14 +51,14 @@ public sealed class SnapshotViewModel : ObservableModel
         {
             string key = row.Rail + ".V";
             string name = row.Rail + " voltage";
-            Record(key, name, row.VoltageRaw is > 0 and < 255 ? ((int)row.VoltageRaw.Value * row.MillivoltsPerStep).ToString(CultureInfo.InvariantCulture) : "", at, "31", "mV", row.VoltageRaw is > 0 and < 255 ? "Measured" : row.Voltage, $"raw={row.VoltageRaw?.ToString("X2") ?? "not sampled"}; selector={row.Selection}; scale_mV={row.MillivoltsPerStep}");
+            Record(key, name, row.VoltageRaw is > 0 and < 255 ? (row.VoltageRaw.Value * row.MillivoltsPerStep).ToString(CultureInfo.InvariantCulture) : "", at, "31", "mV", row.VoltageRaw is > 0 and < 255 ? "Measured" : row.Voltage, $"raw={row.VoltageRaw?.ToString("X2") ?? "not sampled"}; selector={row.Selection}; scale_mV={row.MillivoltsPerStep}");
         }
 
         if (current && row.CurrentRaw is byte ampsRaw)
         {
             string key = row.Rail + ".A";
             string name = row.Rail + " current";
-            Record(key, name, ampsRaw < 255 ? ((int)ampsRaw * 125).ToString(CultureInfo.InvariantCulture) : "", at, (12 + row.Selection).ToString("X2"), "mA", ampsRaw < 255 ? "Measured" : "Overrange (lower bound)", $"raw={ampsRaw:X2}");
+            Record(key, name, ampsRaw < 255 ? (ampsRaw * 125).ToString(CultureInfo.InvariantCulture) : "", at, (12 + row.Selection).ToString("X2"), "mA", ampsRaw < 255 ? "Measured" : "Overrange (lower bound)", $"raw={ampsRaw:X2}");
         }
     }
 

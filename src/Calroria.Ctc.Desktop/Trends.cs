@@ -113,7 +113,7 @@ public sealed class TrendViewModel : ObservableModel
         foreach (var row in samples)
         {
             AddVoltage(row, time);
-            if (row.CurrentRaw is { } raw) AddCurrent(row.Rail, (byte)raw, time);
+            if (row.CurrentRaw is { } raw) AddCurrent(row.Rail, raw, time);
         }
         state = "Rail sweep completed " + time.ToLocalTime().ToString("HH:mm:ss");
         Refresh();

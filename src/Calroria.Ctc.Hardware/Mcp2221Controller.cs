@@ -2,9 +2,8 @@ using Calroria.Ctc.Core;
 
 namespace Calroria.Ctc.Hardware;
 
-public sealed class Mcp2221Controller(INativeBridge native) : II2cController, IAsyncDisposable
+public sealed class Mcp2221Controller(INativeBridge bridge) : II2cController, IAsyncDisposable
 {
-    private INativeBridge bridge = native;
     private readonly SemaphoreSlim gate = new(1, 1);
     private nint handle;
     private bool disposed;
@@ -57,16 +56,15 @@ public sealed class Mcp2221Controller(INativeBridge native) : II2cController, IA
         return found;
     }, cancellationToken);
     public async Task SetLedsAsync(bool led0, bool led1, CancellationToken cancellationToken = default) => await Worker(() => { RequireConnection(); Check(bridge.Leds(handle, led0, led1), "Set LEDs"); return true; }, cancellationToken);
-    public Task<double> ReadBulkVoltageAsync(BoardProfile board, CancellationToken cancellationToken = default) => Worker(() => { if (board != BoardProfile.Ctc3) throw new NotSupportedException("VIN_BULK ADC wiring is only implemented for the CTC3 profile."); RequireConnection(); var values = new uint[3]; Check(bridge.Adc(handle, values), "Read VIN_BULK ADC"); return Math.Round(19.799999999999997 * values[1] / 1024.0, 2); }, cancellationToken);
+    public Task<double> ReadBulkVoltageAsync(BoardProfile board, CancellationToken cancellationToken = default) => Worker(() => { if (board != BoardProfile.Ctc3) throw new NotSupportedException("VIN_BULK ADC wiring is only implemented for the CTC3 profile."); RequireConnection(); var values = new uint[3]; Check(bridge.Adc(handle, values), "Read VIN_BULK ADC"); return Math.Round(3.3 * 6 * values[1] / 1024.0, 2); }, cancellationToken);
     public async ValueTask DisposeAsync()
     {
         await gate.WaitAsync().ConfigureAwait(false);
         try { if (disposed) return; if (handle != 0) { await Task.Run(() => bridge.Close(handle)).ConfigureAwait(false); handle = 0; } Connected = null; disposed = true; } finally { gate.Release(); }
     }
 
-    private sealed class Sequence(Mcp2221Controller owner) : II2cSequence
+    private sealed class Sequence(Mcp2221Controller controller) : II2cSequence
     {
-        private Mcp2221Controller controller = owner;
         private readonly int thread = Environment.CurrentManagedThreadId;
         public bool Active { get; set; } = true;
         public byte[] Transfer(I2cTransaction transaction, CancellationToken cancellationToken) { if (!Active || Environment.CurrentManagedThreadId != thread) throw new InvalidOperationException("Bus sequence access must stay inside its worker callback."); return controller.Transfer(transaction, cancellationToken); }
